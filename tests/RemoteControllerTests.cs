@@ -97,6 +97,19 @@ namespace RemoteController.Tests
             return (RemoteServer)typeof(StartForm).GetField("mRemoteServer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
+        /// <summary>
+        /// 執行 action 後第一個 ConnectionStatus 應為 expected
+        /// </summary>
+        private static void assertStatus(RemoteServer server, Action action, RemoteServer.NotificationStatus expected)
+        {
+            BlockingCollection<RemoteServer.NotificationStatus> statuses = new BlockingCollection<RemoteServer.NotificationStatus>();
+            server.ConnectionStatus += (sender, args) => statuses.Add(args);
+            action();
+            RemoteServer.NotificationStatus status;
+            Assert.True(statuses.TryTake(out status, _Wait));
+            Assert.Equal(expected, status);
+        }
+
         private static string textOf(StartForm form, int control)
         {
             return (string)form.Invoke((Func<string>)(() => form.Controls[control].Text));
@@ -156,12 +169,7 @@ namespace RemoteController.Tests
         public void Connect_WithoutServer_ReportsFault()
         {
             RemoteServer server = new RemoteServer("test", null, 0, "RemoteHub");
-            BlockingCollection<RemoteServer.NotificationStatus> statuses = new BlockingCollection<RemoteServer.NotificationStatus>();
-            server.ConnectionStatus += (sender, args) => statuses.Add(args);
-            server.Connect();
-            RemoteServer.NotificationStatus status;
-            Assert.True(statuses.TryTake(out status, _Wait));
-            Assert.Equal(RemoteServer.NotificationStatus.onServerConnectFault, status);
+            assertStatus(server, server.Connect, RemoteServer.NotificationStatus.onServerConnectFault);
         }
 
         [Fact]
@@ -169,13 +177,8 @@ namespace RemoteController.Tests
         {
             startHub();
             RemoteServer server = connect();
-            BlockingCollection<RemoteServer.NotificationStatus> statuses = new BlockingCollection<RemoteServer.NotificationStatus>();
-            server.ConnectionStatus += (sender, args) => statuses.Add(args);
-            server.Heartbeat();
+            assertStatus(server, server.Heartbeat, RemoteServer.NotificationStatus.onServerConnectSuccess);
             Assert.Equal(server.PinCode, (string)waitCall("Heartbeat")[0]);
-            RemoteServer.NotificationStatus status;
-            Assert.True(statuses.TryTake(out status, _Wait));
-            Assert.Equal(RemoteServer.NotificationStatus.onServerConnectSuccess, status);
         }
 
         [Fact]
