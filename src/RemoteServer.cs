@@ -328,8 +328,6 @@ namespace RemoteController
         /// <returns></returns>
         public Task Leave()
         {
-            JObject _Item = new JObject();
-            _Item["pinCode"] = _pincode;
             // The pin code is sent as a plain string, not as JSON.
             return _proxy.Invoke("Leave", _pincode);
         }
