@@ -106,26 +106,26 @@ namespace RemoteController
         /// 獲取硬碟型號
         /// </summary>
         /// <returns></returns>
-        private static string GetDiskID()
+        private static string GetDiskModel()
         {
-            // Each drive overwrites returnID, so only the last instance's Model is returned. The
+            // Each drive overwrites diskModel, so only the last instance's Model is returned. The
             // result is empty when WMI lists no drives and "unknow" when the query throws.
-            string returnID = string.Empty;
+            string diskModel = string.Empty;
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_DiskDrive");
                 ManagementObjectCollection moc = mc.GetInstances();
                 foreach (ManagementObject mo in moc)
                 {
-                    returnID = (string)mo.Properties["Model"].Value;
+                    diskModel = (string)mo.Properties["Model"].Value;
                 }
 
             }
             catch
             {
-                returnID = "unknow";
+                diskModel = "unknow";
             }
-            return returnID;
+            return diskModel;
         }
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace RemoteController
         private static string getCpuInfo()
         {
             // With several processors only the last Name is kept.
-            string CpuID = "";
+            string cpuName = "";
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_Processor");
@@ -194,15 +194,15 @@ namespace RemoteController
 
                 foreach (ManagementObject mo in moc)
                 {
-                    CpuID = mo.Properties["Name"].Value.ToString();
+                    cpuName = mo.Properties["Name"].Value.ToString();
                 }
 
             }
             catch
             {
-                CpuID = "unknow";
+                cpuName = "unknow";
             }
-            return CpuID;
+            return cpuName;
         }        
 
 
@@ -262,7 +262,7 @@ namespace RemoteController
                     Console.WriteLine(string.Format("系統型號   : {0}", getSystemType()));
                     Console.WriteLine(string.Format("作業系統   : {0}", Environment.OSVersion));
                     Console.WriteLine(string.Format("CPU        : {0}", getCpuInfo()));
-                    Console.WriteLine(string.Format("硬碟序號   : {0}", GetDiskID()));
+                    Console.WriteLine(string.Format("硬碟序號   : {0}", GetDiskModel()));
                     Console.WriteLine(string.Format("記憶體大小 : {0}", getTotalPhysicalMemory()));
                     int screenIdx = 0;
                     foreach (Screen screen in System.Windows.Forms.Screen.AllScreens)
