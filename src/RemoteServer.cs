@@ -22,7 +22,7 @@ namespace RemoteController
         int _port;                           //伺服器 port
         String _channel;                     //SignalR Hub name
 
-        const string _connecURL = "http://{0}:{1}";     //URL
+        const string _connectURL = "http://{0}:{1}";     //URL
 
         public String Name { get { return _Name; } }
         public String PinCode { get { return _pincode; } }
@@ -409,7 +409,7 @@ namespace RemoteController
             {
                 _host = ConfigSetting.Instance.RemoteServerHost;
                 _port = ConfigSetting.Instance.RemoteServerPort;
-                String _url = String.Format(_connecURL, _host, _port);
+                String _url = String.Format(_connectURL, _host, _port);
                 _connection = new HubConnection(_url);
                 _proxy = _connection.CreateHubProxy(_channel);
                 assignEventHandler(_proxy);
