@@ -376,7 +376,8 @@ namespace RemoteController
         public void Heartbeat()
         {
             // Each reply raises ConnectionStatus with success or fault, on whichever thread runs
-            // the continuation. mServerConnected is not changed here.
+            // the continuation; an Invoke that throws at once (link lost) raises the fault on the
+            // caller's thread. mServerConnected is not changed here.
             if (mServerConnected)
             {
                 try
@@ -395,7 +396,9 @@ namespace RemoteController
                         });
                 }
                 catch (Exception)
-                { }
+                {
+                    OnConnectionStatus(this, NotificationStatus.onServerConnectFault);
+                }
             }
         }
 

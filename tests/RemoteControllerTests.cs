@@ -69,6 +69,8 @@ namespace RemoteController.Tests
             server.Connect();
             waitCall("Hello");
             waitUntil(() => !String.IsNullOrEmpty(server.PinCode));
+            // Hello 送出後才設定 mServerConnected
+            waitUntil(() => (bool)typeof(RemoteServer).GetField("mServerConnected", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server));
             return server;
         }
 
@@ -173,12 +175,15 @@ namespace RemoteController.Tests
         }
 
         [Fact]
-        public void Heartbeat_AfterJoin_ReportsSuccess()
+        public void Heartbeat_AfterJoin_ReportsSuccessThenFaultOnceDisconnected()
         {
             startHub();
             RemoteServer server = connect();
             assertStatus(server, server.Heartbeat, RemoteServer.NotificationStatus.onServerConnectSuccess);
             Assert.Equal(server.PinCode, (string)waitCall("Heartbeat")[0]);
+            // 連線已中斷時 Invoke 立即丟出例外
+            ((Microsoft.AspNet.SignalR.Client.Connection)typeof(RemoteServer).GetField("_connection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server)).Stop();
+            assertStatus(server, server.Heartbeat, RemoteServer.NotificationStatus.onServerConnectFault);
         }
 
         [Fact]
