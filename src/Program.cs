@@ -66,19 +66,20 @@ namespace RemoteController
         {
             // Returns true when the file already exists or was written in full. An existing file
             // is never overwritten. Any failure returns false instead of throwing, including a
-            // missing resource, where GetManifestResourceStream gives null and the read throws.
+            // missing resource, where GetManifestResourceStream gives null and the read throws;
+            // the file it had begun to write is then deleted, so the next start writes it again.
             bool bResult = false;
+            string pathTargetFile = null;
             try
             {
                 // 獲得資源文件的绝对路径
-                string pathTargetFile = Path.Combine(Application.StartupPath, ResourceName);
+                pathTargetFile = Path.Combine(Application.StartupPath, ResourceName);
                 if (!System.IO.File.Exists(pathTargetFile))
                 {
                     // 读取编译进本程序集的指定資源文件
-                    Stream manifestFileInStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
+                    using (Stream manifestFileInStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(
                         string.Format("RemoteController.EmbendedRes.{0}", ResourceName)
-                        );
-
+                        ))
                     // 将读取的资源文件数据写入到目标文件中
                     using (System.IO.FileStream manifestFileOutStream = new System.IO.FileStream(pathTargetFile,
                         System.IO.FileMode.Create))
@@ -96,6 +97,8 @@ namespace RemoteController
             }
             catch (Exception)
             {
+                if (System.IO.File.Exists(pathTargetFile))
+                    System.IO.File.Delete(pathTargetFile);
                 bResult = false;
             }
 
